@@ -806,7 +806,7 @@ namespace GroznyjGrad
             flight.Finished = true;
             flights.Remove(flight);
             RestoreRiderCollision(flight);
-            if (ReferenceEquals(sequenceRider, flight)) sequenceRider = null;
+            if (ReferenceEquals(sequenceRider, flight)) { sequenceRider = null; StartReturn(); }
             if (RiderFlightFinished != null) RiderFlightFinished(rider, false);
             if (FlightFinished != null) FlightFinished(false);
         }

@@ -14,3 +14,21 @@ Console.WriteLine("Route configuration valid: " + site.Route.HasValidConfigurati
 Vector3 release;
 bool solved = site.Catapult.TryGetReleasePosition(site.Route, out release);
 Console.WriteLine("Release point solved: " + solved + " at " + release + " (seat at " + site.Catapult.SeatPivot.position + ")");
+
+// The player's ride: point at the destination button with the trigger down, grab the handle, fly.
+MapScene.Rig rig = MapScene.BuildPlayer(new Vector3(0, 0, -1));
+StandInEngine.Frame(1f / 60f);
+rig.Hand.Input.TriggerDown = true;
+site.Button.OnPoint(rig.Hand);
+rig.Hand.Input.TriggerDown = false;
+StandInEngine.Frame(1f / 60f);
+Console.WriteLine("Selected destination " + site.Player.SelectedDestination + ": " + site.Player.Status.text.Replace("\n", " / "));
+site.Catapult.PhaseChanged += phase => Console.WriteLine("  " + phase + ": " + site.Player.Status.text.Replace("\n", " / "));
+site.Handle.BeginInteraction(rig.Hand);
+bool released = false;
+site.Catapult.LaunchReleased += route => released = true;
+for (int frame = 0; frame < 1200 && !(released && site.Catapult.Phase == GroznyjGrad.GroznyjGradCatapult.SequencePhase.Idle); frame++)
+    StandInEngine.Frame(1f / 60f);
+Vector3 feet = rig.Movement.transform.position;
+Console.WriteLine("Player landed at " + feet + " beside the link end " + MapScene.LinkEnd + " (" + Vector3.Distance(feet, MapScene.LinkEnd).ToString("F2")
+    + " m); in control again: " + !rig.Movement.isForceControlled + ", catapult " + site.Catapult.Phase);
