@@ -591,7 +591,7 @@ namespace GroznyjGrad
             // normal availability.
             SetRoutesAvailable(false);               // The new path must not use the catapult routes.
             NavMeshPath path = new NavMeshPath();
-            bool complete = s.Agent.CalculatePath(destination, path);
+            bool complete = s.Agent.CalculatePath(destination, path) && path.status == NavMeshPathStatus.PathComplete;
             s.Agent.ResetPath();
             // A failed or partial path leaves the agent without a path rather than following a
             // partial one.

@@ -58,7 +58,7 @@ namespace FistVR
         public SosigMoveSpeed MoveSpeed = SosigMoveSpeed.Walking;
         public SosigBodyPose BodyPose;
         public float AttachedPositionMultiplier = 2000f;
-        public float AttachedPositionFudge = 200f;
+        public float AttachedPositionFudge = 60f;
 
         public Vector3 m_navToPoint, m_targetLocalPos, m_linkStartPos, m_LinkEndPos;
         public Quaternion m_targetLocalRot;
