@@ -46,6 +46,7 @@ namespace UnityEngine
             RunStarts();
             SendAll("Update");
             foreach (NavMeshAgent agent in Live<NavMeshAgent>()) if (agent.isActiveAndEnabled) agent.Simulate(deltaTime);
+            foreach (ParticleSystem particles in Live<ParticleSystem>()) if (particles.gameObject.activeInHierarchy) particles.Advance(deltaTime);
             foreach (MonoBehaviour script in Ordered())
                 foreach (Coroutine co in script.coroutines.ToList())
                     if (co.frame != frameCount && script.coroutines.Contains(co)) Step(script, co);

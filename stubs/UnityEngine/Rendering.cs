@@ -140,6 +140,9 @@ namespace UnityEngine
             if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) time = 0;
         }
 
+        // Automatic simulation: a playing system advances with the frames.
+        internal void Advance(float dt) { if (isPlaying) time += dt; }
+
         // Advances the simulation by t seconds and leaves the system paused, as the engine does.
         public void Simulate(float t, bool withChildren, bool restart, bool fixedTimeStep)
         {
