@@ -12,8 +12,6 @@ namespace UnityEngine.AI
     public struct NavMeshHit
     {
         public Vector3 position { get; internal set; }
-        public float distance { get; internal set; }
-        public bool hit { get; internal set; }
     }
 
     public sealed class NavMeshPath
@@ -76,7 +74,7 @@ namespace UnityEngine.AI
         {
             Vector3 point;
             Surface s = Nearest(sourcePosition, maxDistance, areaMask, out point);
-            hit = s == null ? new NavMeshHit() : new NavMeshHit { position = point, distance = Vector3.Distance(point, sourcePosition), hit = true };
+            hit = new NavMeshHit { position = point };
             return s != null;
         }
 

@@ -16,7 +16,7 @@ namespace UnityEngine
     {
         internal static readonly List<Object> objects = new List<Object>();
         internal static readonly List<Object> pendingDestroy = new List<Object>();
-        internal static Scene activeScene = new Scene { handle = 1, name = "Main" };
+        internal static Scene activeScene = new Scene { handle = 1 };
         internal static int sceneCount = 1;
         internal static int frameCount;
         private static readonly List<MonoBehaviour> scripts = new List<MonoBehaviour>();
@@ -283,7 +283,7 @@ namespace UnityEngine
             for (Type t = from.GetType(); t != typeof(Object); t = t.BaseType)
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if ((f.Attributes & FieldAttributes.NotSerialized) != 0 || f.IsInitOnly || (!f.IsPublic && f.GetCustomAttribute<SerializeField>() == null)) continue;
+                    if (f.IsInitOnly || (!f.IsPublic && f.GetCustomAttribute<SerializeField>() == null)) continue;
                     object value = f.GetValue(from);
                     Object reference = value as Object;
                     Array array = value as Array;

@@ -6,7 +6,6 @@ namespace UnityEngine.SceneManagement
     public struct Scene
     {
         internal int handle;
-        public string name { get; internal set; }
         public static bool operator ==(Scene a, Scene b) { return a.handle == b.handle; }
         public static bool operator !=(Scene a, Scene b) { return a.handle != b.handle; }
     }
@@ -16,7 +15,7 @@ namespace UnityEngine.SceneManagement
         // Called by the host to hold the map in its own scene, as the game's loader does.
         public static Scene CreateScene(string sceneName)
         {
-            return new Scene { handle = ++StandInEngine.sceneCount, name = sceneName };
+            return new Scene { handle = ++StandInEngine.sceneCount };
         }
 
         public static void MoveGameObjectToScene(GameObject go, Scene scene)

@@ -9,8 +9,6 @@ namespace GroznyjGrad.Tests
 {
     public class AmbienceTests : StandInTest
     {
-        private static void Frames(int count) { for (int i = 0; i < count; i++) StandInEngine.Frame(1f / 60f); }
-
         private static MaterialPropertyBlock Block(Renderer renderer)
         {
             MaterialPropertyBlock block = new MaterialPropertyBlock();

@@ -19,8 +19,6 @@ namespace GroznyjGrad.Tests
             Frames(1);
         }
 
-        private static void Frames(int count) { for (int i = 0; i < count; i++) StandInEngine.Frame(1f / 60f); }
-
         private void Point(GroznyjGradCatapultButton button)
         {
             rig.Hand.Input.TriggerDown = true;

@@ -16,15 +16,6 @@ namespace GroznyjGrad.Tests
             MapScene.Ground(Ledge, new Vector3(4, 0, 4));
         }
 
-        private static void Frames(int count) { for (int i = 0; i < count; i++) StandInEngine.Frame(1f / 60f); }
-
-        private static float FramesUntil(System.Func<bool> done, int limit = 1800)
-        {
-            for (int i = 0; i < limit && !done(); i++) Frames(1);
-            Assert.True(done());
-            return Time.time;
-        }
-
         // A rider launched toward Target and knocked out of control once its body is past z.
         private Sosig KnockedOutInFlight(float z)
         {

@@ -16,8 +16,6 @@ namespace GroznyjGrad.Tests
 
         public SosigRideTests() { site = MapScene.BuildCatapult(); }
 
-        private static void Frames(int count) { for (int i = 0; i < count; i++) StandInEngine.Frame(1f / 60f); }
-
         private static Sosig Send(Vector3 target)
         {
             Sosig sosig = MapScene.BuildSosig(Spawn);
@@ -27,12 +25,6 @@ namespace GroznyjGrad.Tests
 
         // A walkable strip beside the route, joining the start area to the landing area.
         private static void Bridge() { MapScene.Ground(new Vector3(6, 0, 13.5f), new Vector3(4, 0, 39)); }
-
-        private void FramesUntil(System.Func<bool> done, int limit = 1200)
-        {
-            for (int i = 0; i < limit && !done(); i++) Frames(1);
-            Assert.True(done());
-        }
 
         [Fact]
         public void ASosigSentBeyondTheRouteRidesTheArcAndWalksOn()

@@ -36,17 +36,10 @@ namespace GroznyjGrad.Tests
         }
 
         private static AudioClip Clip(string name, float seconds) { return AudioClip.Create(name, (int)(44100 * seconds), 1, 44100, false); }
-        private static void Frames(int count) { for (int i = 0; i < count; i++) StandInEngine.Frame(1f / 60f); }
 
         private static AudioSource Voice(Transform anchor, string clip)
         {
             return anchor.GetComponentsInChildren<AudioSource>(true).FirstOrDefault(s => s.clip.name == clip);
-        }
-
-        private void FramesUntil(System.Func<bool> done)
-        {
-            for (int i = 0; i < 1800 && !done(); i++) Frames(1);
-            Assert.True(done());
         }
 
         private void Begin()

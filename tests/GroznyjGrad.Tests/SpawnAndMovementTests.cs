@@ -29,7 +29,6 @@ namespace GroznyjGrad.Tests
     public class SpawnAndMovementTests : StandInTest
     {
         private static readonly Vector3 SpawnAt = new Vector3(3, 0.5f, 4);
-        private static void Frames(int count) { for (int i = 0; i < count; i++) StandInEngine.Frame(1f / 60f); }
 
         private static bool Staging() { return Object.FindObjectsOfType<Transform>().Any(t => t.name == "Temporary barrel randomizer"); }
         private static Rigidbody[] Barrels() { return Object.FindObjectsOfType<Rigidbody>().Where(r => r.name == "Barrel(Clone)").ToArray(); }
@@ -131,7 +130,6 @@ namespace GroznyjGrad.Tests
     public class MovementCollisionTests : StandInTest
     {
         private const int Environment = 19, NavBlock = 12;
-        private static void Frames(int count) { for (int i = 0; i < count; i++) StandInEngine.Frame(1f / 60f); }
 
         private static TNH_DestructibleBarrier Barrier(Vector3 at, bool active)
         {
