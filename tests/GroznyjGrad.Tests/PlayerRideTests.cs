@@ -194,6 +194,8 @@ namespace GroznyjGrad.Tests
             before = movement.transform.position;
             Assert.Equal(0f, movement.TeleportToPoint(new Vector3(3, 0, -3), true));
             movement.Jump();
+            Assert.True(movement.m_isGrounded);
+            Assert.Equal(Vector3.zero, movement.m_smoothLocoVelocity);
             movement.m_smoothLocoVelocity = new Vector3(0, 0, 5);
             movement.FU();
             rig.Hand.Input.Move = new Vector3(5, 0, 0);
@@ -203,6 +205,10 @@ namespace GroznyjGrad.Tests
             rig.Hand.Input.Move = Vector3.zero;
 
             while (!site.Player.IsAirborne) Frames(1);
+            Frames(1);
+            Assert.True(movement.m_frameSpeed.magnitude > 1f);
+            Assert.False(movement.m_isGrounded);
+            Assert.False(movement.IsGrabHolding);
             Quaternion heading = movement.transform.rotation;
             movement.m_isTwinStickSmoothTurningClockwise = true;
             Frames(6);

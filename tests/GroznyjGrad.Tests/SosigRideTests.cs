@@ -45,10 +45,13 @@ namespace GroznyjGrad.Tests
             Assert.False(Physics.GetIgnoreCollision(body, frame));
             sosig.SetMovementSpeed(Sosig.SosigMoveSpeed.Running);
             sosig.SetBodyPose(Sosig.SosigBodyPose.Crouching);
+            sosig.SetMovementState(Sosig.SosigMovementState.Idle);
             Vector3 detour = new Vector3(2, 0, 33);
             sosig.TryToGetTo(detour);
+            Assert.Equal(Target, sosig.Agent.destination);
             Assert.Equal(Sosig.SosigMoveSpeed.Still, sosig.MoveSpeed);
             Assert.Equal(Sosig.SosigBodyPose.Standing, sosig.BodyPose);
+            Assert.Equal(Sosig.SosigMovementState.MoveToPoint, sosig.MovementState);
 
             FramesUntil(() => site.Catapult.Phase == Phase.Aiming);
             Assert.Equal(site.Route.LaunchOrigin.position, sosig.Agent.transform.position);
@@ -71,6 +74,8 @@ namespace GroznyjGrad.Tests
             Assert.False(Physics.GetIgnoreCollision(body, site.PhysicalSeat));
             Assert.Equal(Sosig.SosigMoveSpeed.Running, sosig.MoveSpeed);
             Assert.Equal(Sosig.SosigBodyPose.Crouching, sosig.BodyPose);
+            Assert.Equal(Sosig.SosigMovementState.Idle, sosig.MovementState);
+            sosig.SetMovementState(Sosig.SosigMovementState.MoveToPoint);
             FramesUntil(() => sosig.Agent.transform.position == detour, 600);
             Assert.Equal(Sosig.SosigBodyState.InControl, sosig.BodyState);
         }

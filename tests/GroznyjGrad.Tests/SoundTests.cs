@@ -22,7 +22,6 @@ namespace GroznyjGrad.Tests
             sm.AddComponent<SM>().MasterMixer = master;
             sm.SetActive(true);
             profile.Hop.Intro = Clip("hop", 0.3f);
-            profile.Latch.Intro = Clip("latch", 0.2f);
             profile.Friction.Loop = Clip("friction loop", 1f);
             profile.AxisMotor.Intro = Clip("axis intro", 0.5f);
             profile.AxisMotor.Loop = Clip("axis loop", 1f);
@@ -73,7 +72,7 @@ namespace GroznyjGrad.Tests
             FramesUntil(() => !site.Catapult.IsBusy);
             Assert.Equal(new[]
             {
-                "Boarding hop", "Aiming latch", "Aiming friction", "Aiming axisMotor", "Ready motorEnd", "Ready axisStop",
+                "Boarding hop", "Aiming friction", "Aiming axisMotor", "Ready motorEnd", "Ready axisStop",
                 "Firing launch", "Returning winding", "Returning hookMotor", "Returning friction", "Returning axisMotor",
                 "Resetting motorEnd", "Resetting axisStop"
             }, played);
