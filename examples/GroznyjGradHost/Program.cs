@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using FistVR;
+using GroznyjGrad;
 using GroznyjGradHost;
 using HarmonyLib;
 using UnityEngine;
@@ -23,12 +25,12 @@ site.Button.OnPoint(rig.Hand);
 rig.Hand.Input.TriggerDown = false;
 StandInEngine.Frame(1f / 60f);
 Console.WriteLine("Selected destination " + site.Player.SelectedDestination + ": " + site.Player.Status.text.Replace("\n", " / "));
-Action<GroznyjGrad.GroznyjGradCatapult.SequencePhase> showPhase = phase => Console.WriteLine("  " + phase + ": " + site.Player.Status.text.Replace("\n", " / "));
+Action<GroznyjGradCatapult.SequencePhase> showPhase = phase => Console.WriteLine("  " + phase + ": " + site.Player.Status.text.Replace("\n", " / "));
 site.Catapult.PhaseChanged += showPhase;
 site.Handle.BeginInteraction(rig.Hand);
 bool released = false;
 site.Catapult.LaunchReleased += route => released = true;
-for (int frame = 0; frame < 1200 && !(released && site.Catapult.Phase == GroznyjGrad.GroznyjGradCatapult.SequencePhase.Idle); frame++)
+for (int frame = 0; frame < 1200 && !(released && site.Catapult.Phase == GroznyjGradCatapult.SequencePhase.Idle); frame++)
     StandInEngine.Frame(1f / 60f);
 site.Catapult.PhaseChanged -= showPhase;
 Vector3 feet = rig.Movement.transform.position;
@@ -36,10 +38,10 @@ Console.WriteLine("Player landed at " + feet + " beside the link end " + MapScen
     + " m); in control again: " + !rig.Movement.isForceControlled + ", catapult " + site.Catapult.Phase);
 
 // A Sosig's ride: sent to a point beyond the route, it walks to the link and the catapult takes it.
-FistVR.Sosig sosig = MapScene.BuildSosig(new Vector3(3, 0, -5));
+Sosig sosig = MapScene.BuildSosig(new Vector3(3, 0, -5));
 Vector3 target = new Vector3(0, 0, 33);
 sosig.TryToGetTo(target);
-GroznyjGrad.GroznyjGradCatapult.SequencePhase last = site.Catapult.Phase;
+GroznyjGradCatapult.SequencePhase last = site.Catapult.Phase;
 Vector3 landing = Vector3.zero;
 site.Catapult.RiderFlightFinished += (rider, success) =>
 {
