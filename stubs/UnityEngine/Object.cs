@@ -188,7 +188,6 @@ namespace UnityEngine
         public T[] GetComponents<T>() { return gameObjectRef.GetComponents<T>(); }
         public T GetComponentInParent<T>() { return gameObjectRef.GetComponentInParent<T>(); }
         public T[] GetComponentsInChildren<T>(bool includeInactive) { return gameObjectRef.GetComponentsInChildren<T>(includeInactive); }
-        public T[] GetComponentsInChildren<T>() { return GetComponentsInChildren<T>(false); }
     }
 
     public class Behaviour : Component
