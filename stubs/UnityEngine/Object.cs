@@ -15,9 +15,9 @@ namespace UnityEngine
 
     public class Object
     {
-        [NonSerialized] internal bool destroyed;
-        [NonSerialized] internal readonly int id;
-        [NonSerialized] private static int nextId;
+        internal bool destroyed;
+        internal readonly int id;
+        private static int nextId;
         public HideFlags hideFlags;
         private string objectName = "";
 
@@ -78,8 +78,8 @@ namespace UnityEngine
 
     public sealed class GameObject : Object
     {
-        [NonSerialized] internal readonly List<Component> components = new List<Component>();
-        [NonSerialized] internal Scene ownScene = StandInEngine.activeScene;
+        internal readonly List<Component> components = new List<Component>();
+        internal Scene ownScene = StandInEngine.activeScene;
         private bool activeSelfValue = true;
         public int layer;
 
@@ -180,7 +180,7 @@ namespace UnityEngine
 
     public class Component : Object
     {
-        [NonSerialized] internal GameObject gameObjectRef;
+        internal GameObject gameObjectRef;
         public GameObject gameObject { get { return gameObjectRef; } }
         public Transform transform { get { return gameObjectRef.transform; } }
         public override string name { get { return gameObjectRef.name; } set { gameObjectRef.name = value; } }
@@ -221,8 +221,8 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        [NonSerialized] internal readonly List<Coroutine> coroutines = new List<Coroutine>();
-        [NonSerialized] internal bool started;
+        internal readonly List<Coroutine> coroutines = new List<Coroutine>();
+        internal bool started;
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
