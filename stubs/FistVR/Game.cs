@@ -78,11 +78,14 @@ namespace FistVR
     public class FVRLoopedAudioEntity : MonoBehaviour
     {
         public AudioSource Source;
+        public float Volume = 1f; // stand-in only: the loop's authored level, set by the scene
 
-        // Keeps its source looping while enabled.
+        // Keeps its source looping at its level while enabled.
         private void Update()
         {
-            if (Source == null || Source.isPlaying) return;
+            if (Source == null) return;
+            Source.volume = Volume;
+            if (Source.isPlaying) return;
             Source.loop = true;
             Source.Play();
         }

@@ -107,11 +107,13 @@ namespace GroznyjGrad.Tests
             FVRLoopedAudioEntity hum = MapScene.Make("Hum", root.transform, Vector3.zero).AddComponent<FVRLoopedAudioEntity>();
             hum.Source = hum.gameObject.AddComponent<AudioSource>();
             hum.Source.clip = AudioClip.Create("hum", 88200, 1, 44100, false);
+            hum.Source.volume = hum.Volume = 0.8f;
             root.SetActive(true);
             Frames(30);
             Assert.True(winds.All(w => !w.isPlaying && w.volume == 0f));
             Assert.False(hum.enabled);
             Assert.False(hum.Source.isPlaying);
+            Assert.Equal(0f, hum.Source.volume);
 
             winds[1].gameObject.SetActive(false);
             MapScene.Ground(Vector3.zero, new Vector3(10, 0, 10));
@@ -123,8 +125,16 @@ namespace GroznyjGrad.Tests
             Assert.True(winds.All(w => w.isPlaying));
             Assert.True(hum.enabled);
             Assert.True(hum.Source.isPlaying);
+            Assert.Equal(0.8f, hum.Source.volume);
             Assert.Equal(0.144f / Mathf.Sqrt(2), winds[0].volume, 4);
             Assert.Equal(22000f, winds[0].GetComponent<AudioLowPassFilter>().cutoffFrequency, 0);
+
+            FVRPlayerBody body = GM.CurrentPlayerBody;
+            GM.CurrentPlayerBody = null;
+            Frames(1);
+            Assert.False(hum.enabled);
+            Assert.False(hum.Source.isPlaying);
+            GM.CurrentPlayerBody = body;
 
             GameObject roof = MapScene.Make("Roof", null, new Vector3(0, 4, -1), LayerMask.NameToLayer("Environment"));
             MapScene.Box(roof, new Vector3(4, 0.5f, 4));
