@@ -1,5 +1,5 @@
-// Stand-in for the map-loading framework's spawn point (Atlas.MappingComponents.Sandbox). Own
-// code; see ../shared/STANDINS.md.
+// Stand-in for the map-loading framework's spawn point (Atlas.MappingComponents.Sandbox).
+// Own code.
 using System.Collections;
 using FistVR;
 using UnityEngine;

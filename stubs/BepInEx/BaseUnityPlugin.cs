@@ -1,4 +1,4 @@
-// Stand-in for the mod loader's plugin base (BepInEx). Own code; see ../shared/STANDINS.md.
+// Stand-in for the mod loader's plugin base (BepInEx). Own code.
 using System;
 using UnityEngine;
 

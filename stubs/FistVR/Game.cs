@@ -1,6 +1,6 @@
 // Stand-in for the game's managers and items: GM, SM, the TNH manager, the item database (IM,
 // FVRObject, AnvilCallback), the barrel placer, the holding barrier and looped audio entities.
-// Own code, written from the callers in src/ and their comments; see ../shared/STANDINS.md.
+// Own code, written from the callers in src/ and their comments.
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -56,7 +56,7 @@ namespace FistVR
         }
     }
 
-    public enum TNH_Phase { StartUp = 0, Take = 1, Hold = 2, Completed = 3, Dead = 4 }
+    public enum TNH_Phase { StartUp = 0, Take = 1, Hold = 2 }
     public enum TNHSetting_GameMode { Classic = 0, Rampart = 1 }
 
     public class TNH_Manager : MonoBehaviour

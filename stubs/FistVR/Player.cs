@@ -1,6 +1,6 @@
 // Stand-in for the game's player rig: movement manager, hands, interaction and the player body.
-// Own code, written from the callers in src/ and their comments; see ../shared/STANDINS.md. The
-// methods that src/ patches with Harmony do the native work here and are never inlined.
+// Own code, written from the callers in src/ and their comments. The methods that src/ patches
+// with Harmony do the native work here and are never inlined.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -26,9 +26,6 @@ namespace FistVR
 
     public class FVRInteractiveObject : MonoBehaviour
     {
-        public bool IsHeld;
-        public FVRViveHand m_hand;
-
         public virtual bool IsInteractable() { return isActiveAndEnabled; }
         public virtual bool DoesFunctionAsGrabPoint() { return false; }
         public virtual bool IsDistantGrabbable() { return true; }
@@ -36,16 +33,10 @@ namespace FistVR
 
         public virtual void BeginInteraction(FVRViveHand hand)
         {
-            IsHeld = true;
-            m_hand = hand;
             hand.CurrentInteractable = this;
         }
 
-        public virtual void EndInteraction(FVRViveHand hand)
-        {
-            IsHeld = false;
-            m_hand = null;
-        }
+        public virtual void EndInteraction(FVRViveHand hand) { }
     }
 
     public class FVRPointable : MonoBehaviour

@@ -1,6 +1,6 @@
 // Stand-in for the game's AI soldier (Sosig), its body links and its navigation link extension.
-// Own code, written from the callers in src/ and their comments; see ../shared/STANDINS.md. The
-// methods that src/ patches with Harmony do the native work here and are never inlined.
+// Own code, written from the callers in src/ and their comments. The methods that src/ patches
+// with Harmony do the native work here and are never inlined.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -17,7 +17,7 @@ namespace FistVR
 
     public class NavMeshLinkExtension : MonoBehaviour
     {
-        public enum NavMeshLinkType { LateralJump = 0, Climb = 1, Jump = 2, Drop = 3 }
+        public enum NavMeshLinkType { LateralJump = 0, Jump = 2 }
 
         public OffMeshLink Link;
         public NavMeshLinkType Type;
@@ -40,10 +40,10 @@ namespace FistVR
 
     public class Sosig : MonoBehaviour
     {
-        public enum SosigBodyState { InControl = 0, Controlled = 1, Ballistic = 2, Dead = 3 }
+        public enum SosigBodyState { InControl = 0, Ballistic = 2, Dead = 3 }
         public enum SosigMovementState { Idle = 0, MoveToPoint = 1 }
         public enum SosigMoveSpeed { Still = 0, Walking = 1, Running = 2 }
-        public enum SosigBodyPose { Standing = 0, Crouching = 1, Prone = 2 }
+        public enum SosigBodyPose { Standing = 0, Crouching = 1 }
         public enum SosigDeathType { Unknown = 0 }
 
         public NavMeshAgent Agent;

@@ -1,6 +1,6 @@
 // Stand-in for the engine's navigation (UnityEngine.AI): flat walkable rectangles joined where
 // they touch and by activated off-mesh links, path search over them, and agents that walk their
-// paths and stop on links. Own code; see ../shared/STANDINS.md.
+// paths and stop on links. Own code.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -18,7 +18,7 @@ namespace UnityEngine.AI
     {
         internal readonly List<NavMesh.Leg> legs = new List<NavMesh.Leg>();
         public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
-        public Vector3[] corners { get; internal set; } = new Vector3[0];
+        internal Vector3[] corners { get; set; } = new Vector3[0];
     }
 
     public struct OffMeshLinkData

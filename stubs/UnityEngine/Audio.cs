@@ -1,6 +1,5 @@
 // Stand-in for the engine's audio: a DSP clock, clips, sources with scheduled play, low-pass
-// filters and mixers. No sound is made; sources keep their play state on the DSP clock. Own code;
-// see ../shared/STANDINS.md.
+// filters and mixers. No sound is made; sources keep their play state on the DSP clock. Own code.
 using System;
 using System.Linq;
 using UnityEngine.Audio;
@@ -25,7 +24,7 @@ namespace UnityEngine
         }
     }
 
-    public enum AudioRolloffMode { Logarithmic = 0, Linear = 1, Custom = 2 }
+    public enum AudioRolloffMode { Logarithmic = 0, Linear = 1 }
 
     public sealed class AudioSource : Behaviour
     {
@@ -96,10 +95,7 @@ namespace UnityEngine
 
 namespace UnityEngine.Audio
 {
-    public sealed class AudioMixerGroup : Object
-    {
-        public AudioMixer audioMixer { get; internal set; }
-    }
+    public sealed class AudioMixerGroup : Object { }
 
     public sealed class AudioMixer : Object
     {
@@ -109,7 +105,7 @@ namespace UnityEngine.Audio
         public AudioMixer(string name, params string[] groupNames)
         {
             this.name = name;
-            groups = groupNames.Select(g => new AudioMixerGroup { name = g, audioMixer = this }).ToArray();
+            groups = groupNames.Select(g => new AudioMixerGroup { name = g }).ToArray();
         }
 
         // Groups whose name contains the search path.

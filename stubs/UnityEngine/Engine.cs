@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine's player loop, time, messages and coroutines. Own code, written
-// from the callers in src/; see ../shared/STANDINS.md. StandInEngine is the host's handle on it.
+// from the callers in src/. StandInEngine is the host's handle on it.
 using System;
 using System.Collections;
 using System.Collections.Generic;

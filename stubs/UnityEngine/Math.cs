@@ -1,5 +1,5 @@
 // Stand-in for the engine's math types (Vector3, Quaternion, Matrix4x4, Mathf, Color, Bounds,
-// LayerMask, AnimationCurve). Own code; see ../shared/STANDINS.md.
+// LayerMask, AnimationCurve). Own code.
 using System;
 using System.Globalization;
 

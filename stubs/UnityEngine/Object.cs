@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine's object model (UnityEngine.Object, GameObject, Component,
 // Behaviour, MonoBehaviour, ScriptableObject, Resources, scenes). Own code, written from the
-// callers in src/; see ../shared/STANDINS.md.
+// callers in src/.
 using System;
 using System.Collections;
 using System.Collections.Generic;

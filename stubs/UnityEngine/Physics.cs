@@ -1,12 +1,12 @@
 // Stand-in for the engine's physics: colliders, rigidbodies, raycasts, ignored pairs and trigger
-// overlaps, in their plainest form. Own code; see ../shared/STANDINS.md.
+// overlaps, in their plainest form. Own code.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
+    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1 }
 
     public struct RaycastHit
     {
@@ -96,7 +96,6 @@ namespace UnityEngine
     public sealed class Rigidbody : Component
     {
         public Vector3 velocity;
-        public bool isKinematic;
         public bool useGravity = true;
         public bool detectCollisions = true;
         public Vector3 position { get { return transform.position; } set { transform.position = value; } }
@@ -151,7 +150,7 @@ namespace UnityEngine
         {
             foreach (Rigidbody body in StandInEngine.Live<Rigidbody>())
             {
-                if (body.isKinematic || !body.gameObject.activeInHierarchy) continue;
+                if (!body.gameObject.activeInHierarchy) continue;
                 if (body.useGravity) body.velocity += gravity * dt;
                 Vector3 move = body.velocity * dt;
                 Collider[] own = body.GetComponentsInChildren<Collider>(true);

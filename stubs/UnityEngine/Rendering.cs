@@ -1,6 +1,6 @@
 // Stand-in for the engine's rendering side, kept as plain state: renderers, property blocks,
 // materials, fonts, text, lights, quality settings, cameras, particles and gizmos. Nothing is
-// drawn. Own code; see ../shared/STANDINS.md.
+// drawn. Own code.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -82,9 +82,9 @@ namespace UnityEngine
         public Font font;
     }
 
-    public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3 }
-    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
-    public enum LightRenderMode { Auto = 0, ForcePixel = 1, ForceVertex = 2 }
+    public enum LightType { Spot = 0, Point = 2 }
+    public enum LightShadows { None = 0 }
+    public enum LightRenderMode { Auto = 0, ForcePixel = 1 }
 
     public sealed class Light : Behaviour
     {
@@ -110,8 +110,8 @@ namespace UnityEngine
         }
     }
 
-    public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
-    public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
+    public enum ParticleSystemSimulationSpace { Local = 0, World = 1 }
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0 }
 
     public sealed class ParticleSystem : Component
     {
@@ -168,5 +168,5 @@ namespace UnityEngine
 namespace UnityEngine.Rendering
 {
     // Only so that `using UnityEngine.Rendering;` in src/ resolves; src/ uses no member of it.
-    public enum ShadowCastingMode { Off = 0, On = 1 }
+    public enum ShadowCastingMode { Off = 0 }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the engine's scenes (UnityEngine.SceneManagement). Own code; see ../shared/STANDINS.md.
+// Stand-in for the engine's scenes (UnityEngine.SceneManagement). Own code.
 using System;
 
 namespace UnityEngine.SceneManagement

@@ -1,4 +1,4 @@
-// Stand-in for the engine's Transform hierarchy. Own code; see ../shared/STANDINS.md.
+// Stand-in for the engine's Transform hierarchy. Own code.
 using System.Collections.Generic;
 
 namespace UnityEngine

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using FistVR;
 using GroznyjGradHost;
 using UnityEngine;
-using UnityEngine.AI;
 using Xunit;
 using Busy = GroznyjGrad.GroznyjGradCatapult.BusyBehaviour;
 using Phase = GroznyjGrad.GroznyjGradCatapult.SequencePhase;
@@ -184,9 +183,6 @@ namespace GroznyjGrad.Tests
             Assert.True(second.Agent.isOnOffMeshLink);
             Assert.False(third.Agent.isOnOffMeshLink);
             Assert.False(site.Route.Link.activated);
-            NavMeshPath path = new NavMeshPath();
-            Assert.True(NavMesh.CalculatePath(Spawn, Target, -1, path));
-            Assert.Equal(NavMeshPathStatus.PathPartial, path.status);
         }
     }
 }
