@@ -134,10 +134,11 @@ namespace UnityEngine
 
         public void Play(bool withChildren) { isPlaying = true; }
 
+        // Stops and clears: StopEmittingAndClear is the only behaviour src/ asks for.
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             isPlaying = false;
-            if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) time = 0;
+            time = 0;
         }
 
         // Automatic simulation: a playing system advances with the frames.
