@@ -683,7 +683,7 @@ namespace GroznyjGrad
                             ActiveRoute.Link.endTransform.position, 0.001f) - ReleasePosition) / (duration * 0.001f);
                         // Carriage speed at release, compared with the arc's initial speed, biases the flight clock
                         // so the rider leaves the seat without a jump in speed.
-                        float carriageSpeed = SeatTravel * 2f * ReleaseAt / Mathf.Max(0.01f, FireSeconds);
+                        float carriageSpeed = SeatTravel * 2f / Mathf.Max(0.01f, FireSeconds);
                         // ClockTau is 0.12 seconds expressed as a fraction of the flight. A 2 s
                         // flight gives tau 0.06. The bias is clamped between -0.5·tau and 0.3, so
                         // progress stays close to the raw time fraction.

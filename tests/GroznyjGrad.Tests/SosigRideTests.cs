@@ -57,6 +57,14 @@ namespace GroznyjGrad.Tests
             FramesUntil(() => site.Catapult.Released);
             Assert.True(sosig.Speech.isPlaying);
             Assert.Equal("Whee", sosig.Speech.clip.name);
+            // The rider leaves the seat at the carriage's speed at release, 2 · SeatTravel / FireSeconds.
+            float leaving = 0, seat = 2 * site.Catapult.SeatTravel / site.Catapult.FireSeconds;
+            for (int i = 0; i < 4; i++)
+            {
+                Frames(1);
+                if (site.Catapult.TryGetCarriageVelocity(sosig, out Vector3 velocity)) leaving = Mathf.Max(leaving, velocity.magnitude);
+            }
+            Assert.InRange(leaving, seat - 2, seat + 2);
             float apart = 0;
             while (success == null)
             {
