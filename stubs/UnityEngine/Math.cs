@@ -225,7 +225,7 @@ namespace UnityEngine
 
     public struct LayerMask
     {
-        // Default 0, NavBlock 12 and Environment 19 as source_movement.cs says; the rest are free numbers.
+        // Default 0, NavBlock 12 and Environment 19 as GroznyjGradSourceMovement.cs says; the rest are free numbers.
         private static readonly string[] names = new string[32];
         static LayerMask()
         {
