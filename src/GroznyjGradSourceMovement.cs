@@ -61,28 +61,28 @@ namespace GroznyjGrad
             Restore();
             if (!target) return;
             mover = target;
-            originalTraversal = (int)target.LM_TeleCast;
-            originalSearch = (int)target.LM_PointSearch;
+            originalTraversal = target.LM_TeleCast;
+            originalSearch = target.LM_PointSearch;
             // Removes layer 19, where TrackBarrier expects the original barrier colliders, and
             // adds layer 12, where the proxies live. For example, a mask with bits 0 and 19
             // becomes bits 0 and 12.
             appliedTraversal = (originalTraversal & ~(1 << 19)) | (1 << 12);
             appliedSearch = (originalSearch & ~(1 << 19)) | (1 << 12);
-            mover.LM_TeleCast = (LayerMask)appliedTraversal;
-            mover.LM_PointSearch = (LayerMask)appliedSearch;
+            mover.LM_TeleCast = appliedTraversal;
+            mover.LM_PointSearch = appliedSearch;
             if (Application.isPlaying) Debug.Log("Groznyj Grad source traversal active; native movement uses NavBlock geometry, Environment remains available to projectile/body physics.");
         }
 
         public void Restore()
         {
             if (!mover) return;
-            int current = (int)mover.LM_TeleCast;
+            int current = mover.LM_TeleCast;
             // If the mask is unchanged since Apply, the exact original returns. If something else
             // changed it, that change is kept and only layer 19 is put back, when the original had
             // it.
-            mover.LM_TeleCast = (LayerMask)(current == appliedTraversal ? originalTraversal : (current | (originalTraversal & (1 << 19))));
-            current = (int)mover.LM_PointSearch;
-            mover.LM_PointSearch = (LayerMask)(current == appliedSearch ? originalSearch : (current | (originalSearch & (1 << 19))));
+            mover.LM_TeleCast = current == appliedTraversal ? originalTraversal : (current | (originalTraversal & (1 << 19)));
+            current = mover.LM_PointSearch;
+            mover.LM_PointSearch = current == appliedSearch ? originalSearch : (current | (originalSearch & (1 << 19)));
             mover = null;
         }
 
