@@ -415,9 +415,8 @@ namespace GroznyjGrad
             // accelerates to the release point. The second part decelerates to zero speed at full
             // travel. With ReleaseAt 0.85, release sits at 0.85 of the travel, or 3.825 m of the
             // default 4.5 m.
-            float normal = t <= ReleaseAt ? t * t / ReleaseAt
+            return t <= ReleaseAt ? t * t / ReleaseAt
                 : 1 - (1 - t) * (1 - t) / (1 - ReleaseAt);
-            return normal;
         }
 
         // World transform of the arm for the supplied yaw and pitch.
@@ -763,8 +762,7 @@ namespace GroznyjGrad
                 if (soundPlayer == null) soundPlayer = new GroznyjGradCatapultSoundPlayer(this);
                 soundPlayer.Phase(phase);
             }
-            SequencePhase observed = phase;
-            if (PhaseChanged != null) PhaseChanged(observed);
+            if (PhaseChanged != null) PhaseChanged(phase);
         }
 
         internal void NotifySound(GroznyjGradCatapultAudioProfile.Event item)
