@@ -441,8 +441,8 @@ namespace GroznyjGrad
             Vector3 seatAxis = ArmPivot.InverseTransformVector(SeatPivot.parent.TransformVector(SeatSlideAxis.normalized));
 
             // The launch origin in arm space at zero seat travel, then moved to the release point along the slide.
-            Vector3 proneOriginal = ArmPivot.InverseTransformPoint(route.LaunchOrigin.position) - seatAxis * seatDistance;
-            Vector3 originalRelease = proneOriginal + seatAxis * SeatTravel * CarriageProgress(ReleaseAt);
+            Vector3 armOrigin = ArmPivot.InverseTransformPoint(route.LaunchOrigin.position) - seatAxis * seatDistance;
+            Vector3 armRelease = armOrigin + seatAxis * SeatTravel * CarriageProgress(ReleaseAt);
             Vector3 target = route.Link.endTransform.position;
 
             AnimationCurve curve = route.Extension.JumpCurve;
@@ -460,7 +460,7 @@ namespace GroznyjGrad
             // minus pitch.
             for (int iteration = 0; iteration < 8; iteration++)
             {
-                release = RailMatrix(parentFromAim, solvedYaw, solvedPitch).MultiplyPoint3x4(originalRelease);
+                release = RailMatrix(parentFromAim, solvedYaw, solvedPitch).MultiplyPoint3x4(armRelease);
                 Vector3 neededLocal = Quaternion.Inverse(aimRest) *
                     AimPivot.parent.InverseTransformDirection(target - release);
                 neededLocal.y = 0;
@@ -477,7 +477,7 @@ namespace GroznyjGrad
                 Vector3 axis = ArmAxis.normalized;
                 solvedPitch = Mathf.Clamp(Mathf.Atan2(Vector3.Dot(Vector3.Cross(launchRail, neededLaunchRail), axis), Vector3.Dot(launchRail, neededLaunchRail)) * Mathf.Rad2Deg, 90f - MaxLaunchElevation, 90f - MinLaunchElevation);
             }
-            release = RailMatrix(parentFromAim, solvedYaw, solvedPitch).MultiplyPoint3x4(originalRelease);
+            release = RailMatrix(parentFromAim, solvedYaw, solvedPitch).MultiplyPoint3x4(armRelease);
             return true;
         }
 
